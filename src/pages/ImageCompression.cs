@@ -142,6 +142,7 @@ namespace OBMENO.pages
             DataContext = this;
 
             _guetzliPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tools", "guetzli.exe");
+            LibraryConfig.JpgLibraryConfig.Guetzli.GuetzliPath = _guetzliPath;
 
             Items.CollectionChanged += (s, e) => UpdateEmptyStateVisibility();
 

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace OBMENO.CustomControl
+{
+    /// <summary>
+    /// 输入框
+    /// </summary>
+    public class InputTextBox : TextBox
+    {
+    }
+}
