@@ -417,7 +417,11 @@ namespace OBMENO.pages
 
                 var logFileName = $"ImageCompression_{DateTime.Now:yyyyMMdd}.log";
                 var logFilePath = Path.Combine(logDir, logFileName);
-
+                if (File.Exists(logFilePath))
+                {
+                    logMessages = File.ReadAllText(logFilePath);
+                    logTextBlock.Text = logMessages;
+                }
             }
             catch (Exception)
             {
