@@ -93,10 +93,11 @@ namespace OBMENO.Tests
             Assert.True(File.Exists(expectedPath));
         }
 
-        private static bool IsPng(string path)
+        private static void AssertSmallerPng(Image img, string source)
         {
-            using var codec = SKCodec.Create(path);
-            return codec?.EncodedFormat == SKEncodedImageFormat.Png;
+            using (var codec = SKCodec.Create(img.ConvertedPath))
+                Assert.Equal(SKEncodedImageFormat.Png, codec?.EncodedFormat);
+            Assert.True(new FileInfo(img.ConvertedPath).Length < new FileInfo(source).Length);
         }
 
         [Fact]
@@ -163,8 +164,7 @@ namespace OBMENO.Tests
             var (img, _) = await Run(source);
 
             AssertCompleted(img, Path.Combine(_config.SavePath, "MagicPainter_quant_MagicPainter.png"));
-            Assert.True(IsPng(img.ConvertedPath));
-            Assert.True(new FileInfo(img.ConvertedPath).Length < new FileInfo(source).Length);
+            AssertSmallerPng(img, source);
         }
 
         [OxipngFact]
@@ -177,8 +177,7 @@ namespace OBMENO.Tests
 
             Assert.Equal("Oxipng", img.Library);
             AssertCompleted(img, Path.Combine(_config.SavePath, "MagicPainter_oxi_MagicPainter.png"));
-            Assert.True(IsPng(img.ConvertedPath));
-            Assert.True(new FileInfo(img.ConvertedPath).Length < new FileInfo(source).Length);
+            AssertSmallerPng(img, source);
         }
 
         [Fact]
