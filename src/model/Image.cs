@@ -19,19 +19,9 @@ namespace OBMENO.model
         /// </summary>
         public void GetInit(LibraryConfig libraryConfig)
         {
-            switch (Path.GetExtension(OriginalPath).ToLower())
-            {
-                case ".jpg":
-                case ".jpeg":
-                    Library = libraryConfig.JpgLibraryConfig.SelectedLibraryName;
-                    break;
-                case ".png":
-                    Library = libraryConfig.PngLibraryConfig.SelectedLibraryName;
-                    break;
-                case ".gif":
-                    Library = libraryConfig.GifLibraryConfig.SelectedLibraryName;
-                    break;
-            }
+            Library = ByFormat(libraryConfig.JpgLibraryConfig.SelectedLibraryName,
+                libraryConfig.PngLibraryConfig.SelectedLibraryName,
+                libraryConfig.GifLibraryConfig.SelectedLibraryName) ?? Library;
 
             if (Status == ProcessingStatus.Failed)
                 return;
@@ -48,19 +38,19 @@ namespace OBMENO.model
         /// </summary>
         public void GetAutoModeLibrary(LibraryConfig libraryConfig)
         {
-            switch (Path.GetExtension(OriginalPath).ToLower())
-            {
-                case ".jpg":
-                case ".jpeg":
-                    Library = libraryConfig.JpgLibraryConfig.MozJPEG.Name;
-                    break;
-                case ".png":
-                    Library = libraryConfig.PngLibraryConfig.PngQuant.Name;
-                    break;
-                case ".gif":
-                    Library = libraryConfig.GifLibraryConfig.Gifsicle.Name;
-                    break;
-            }
+            Library = ByFormat(libraryConfig.JpgLibraryConfig.MozJPEG.Name,
+                libraryConfig.PngLibraryConfig.PngQuant.Name,
+                libraryConfig.GifLibraryConfig.Gifsicle.Name) ?? Library;
         }
+
+        // 按扩展名（不区分大小写）取该格式的值；其他格式为 null
+        private string? ByFormat(string jpg, string png, string gif) =>
+            Path.GetExtension(OriginalPath).ToLower() switch
+            {
+                ".jpg" or ".jpeg" => jpg,
+                ".png" => png,
+                ".gif" => gif,
+                _ => null
+            };
     }
 }

@@ -86,6 +86,13 @@ namespace OBMENO.Tests
             return (img, log);
         }
 
+        private async Task AssertFails(string path, ProcessingStatus status, string logStart)
+        {
+            var (img, log) = await Run(path);
+            Assert.Equal(status, img.Status);
+            Assert.StartsWith(logStart, log);
+        }
+
         private static void AssertCompleted(Image img, string expectedPath)
         {
             Assert.Equal(ProcessingStatus.Completed, img.Status);
@@ -214,29 +221,19 @@ namespace OBMENO.Tests
             _libraryConfig.GifLibraryConfig.Gifsicle.GifsiclePath = missing;
 
             // MozJPEG runs in process: a file that is no JPEG fails it.
-            var (mozImg, mozLog) = await Run(Write("broken.jpg", TinyGif));
-            Assert.Equal(ProcessingStatus.Failed, mozImg.Status);
-            Assert.StartsWith("压缩失败", mozLog);
+            await AssertFails(Write("broken.jpg", TinyGif), ProcessingStatus.Failed, "压缩失败");
 
             _libraryConfig.JpgLibraryConfig.SetSelectedLibraryName("Guetzli");
-            var (guetzliImg, guetzliLog) = await Run(Jpeg("g.jpg", 90));
-            Assert.Equal(ProcessingStatus.Failed, guetzliImg.Status);
-            Assert.StartsWith("Guetzli压缩异常", guetzliLog);
+            await AssertFails(Jpeg("g.jpg", 90), ProcessingStatus.Failed, "Guetzli压缩异常");
 
             _libraryConfig.PngLibraryConfig.SetSelectedLibraryName("Pngquant");
-            var (quantImg, quantLog) = await Run(Png("q.png"));
-            Assert.Equal(ProcessingStatus.Failed, quantImg.Status);
-            Assert.StartsWith("调用 pngquant 失败", quantLog);
+            await AssertFails(Png("q.png"), ProcessingStatus.Failed, "调用 pngquant 失败");
 
-            var (gifImg, gifLog) = await Run(Write("g.gif", TinyGif));
-            Assert.Equal(ProcessingStatus.Failed, gifImg.Status);
-            Assert.StartsWith("执行异常", gifLog);
+            await AssertFails(Write("g.gif", TinyGif), ProcessingStatus.Failed, "执行异常");
 
             // Oxipng's failure reaches StartCompress, which leaves the status as it was.
             _libraryConfig.PngLibraryConfig.SetSelectedLibraryName("Oxipng");
-            var (oxiImg, oxiLog) = await Run(Png("o.png"));
-            Assert.Equal(ProcessingStatus.Waiting, oxiImg.Status);
-            Assert.StartsWith("意外退出", oxiLog);
+            await AssertFails(Png("o.png"), ProcessingStatus.Waiting, "意外退出");
 
             Assert.Empty(Directory.GetFiles(_config.SavePath));
         }
