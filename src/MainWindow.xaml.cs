@@ -466,9 +466,12 @@ namespace OBMENO
             double minWidth = 500; // 最小宽度
             double minHeight = 400; // 最小高度
             // The size is clamped to at least 500 by 400, so a drag past that limit leaves the
-            // size at the minimum.
+            // size at the minimum; a moved left or top edge stops there too, the opposite edge
+            // staying put.
             newWidth = Math.Max(minWidth, newWidth);
             newHeight = Math.Max(minHeight, newHeight);
+            if (newLeft != currentLeft) newLeft = currentLeft + currentWidth - newWidth;
+            if (newTop != currentTop) newTop = currentTop + currentHeight - newHeight;
 
             // 更新窗口的大小和位置
             this.Width = newWidth;

@@ -796,9 +796,10 @@ namespace OBMENO.pages
 
                 try
                 {
-                    // A one-time snapshot of Waiting items. Files added or reset to Waiting after
-                    // this point are not part of this run.
-                    var waitingItems = Items.Where(item => item.Status == ProcessingStatus.Waiting).ToList();
+                    // A one-time snapshot of Waiting items, taken on the UI thread that adds to
+                    // Items. Files added or reset to Waiting after this point are not part of
+                    // this run.
+                    var waitingItems = Application.Current.Dispatcher.Invoke(() => Items.Where(item => item.Status == ProcessingStatus.Waiting).ToList());
 
                     if (waitingItems.Any())
                     {

@@ -253,8 +253,8 @@ namespace OBMENO.server
             process.StartInfo.RedirectStandardError = true;
             process.StartInfo.CreateNoWindow = true;
 
-            // This try has no catch, so a failed Start or an I/O error propagates to StartCompress
-            // and is reported there without img.Status being set.
+            // A failed Start or an I/O error is caught below and marks the image Failed, as in
+            // the other engines.
             try
             {
                 process.Start();
@@ -277,9 +277,14 @@ namespace OBMENO.server
                 }
                 else
                 {
-                    // Unlike the other engines, a nonzero exit here leaves img.Status unchanged.
+                    img.Status = ProcessingStatus.Failed;
                     return $"压缩失败 (ExitCode: {process.ExitCode})：{error}";
                 }
+            }
+            catch (Exception ex)
+            {
+                img.Status = ProcessingStatus.Failed;
+                return "压缩异常 : " + ex.Message;
             }
             finally
             {

@@ -185,6 +185,9 @@ namespace OBMENO.Tests
             Assert.Equal("Oxipng", img.Library);
             AssertCompleted(img, Path.Combine(_config.SavePath, "MagicPainter_oxi_MagicPainter.png"));
             AssertSmallerPng(img, source);
+
+            // A file that is no PNG makes oxipng exit nonzero.
+            await AssertFails(Write("bad.png", TinyGif), ProcessingStatus.Failed, "压缩失败");
         }
 
         [Fact]
@@ -231,9 +234,8 @@ namespace OBMENO.Tests
 
             await AssertFails(Write("g.gif", TinyGif), ProcessingStatus.Failed, "执行异常");
 
-            // Oxipng's failure reaches StartCompress, which leaves the status as it was.
             _libraryConfig.PngLibraryConfig.SetSelectedLibraryName("Oxipng");
-            await AssertFails(Png("o.png"), ProcessingStatus.Waiting, "意外退出");
+            await AssertFails(Png("o.png"), ProcessingStatus.Failed, "压缩异常");
 
             Assert.Empty(Directory.GetFiles(_config.SavePath));
         }
