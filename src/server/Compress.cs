@@ -85,20 +85,20 @@ namespace OBMENO.server
 
                 // Auto mode passes libraryConfig.AutoQuality to GetQuality, while manual mode uses
                 // the engine's own setting; the same split repeats for every engine.
-                int qulity = 0;
+                int quality = 0;
                 if (libraryConfig.AutoMode)
                 {
-                    qulity = libraryConfig.JpgLibraryConfig.MozJPEG.GetQuality(libraryConfig.AutoQuality);
+                    quality = libraryConfig.JpgLibraryConfig.MozJPEG.GetQuality(libraryConfig.AutoQuality);
                 }
                 else
                 {
-                    qulity = libraryConfig.JpgLibraryConfig.MozJPEG.GetQuality();
+                    quality = libraryConfig.JpgLibraryConfig.MozJPEG.GetQuality();
                 }
 
                 // 调用压缩方法
                 byte[] resultBytes = MozJpegSharp.MozJpeg.Recompress(
                     inputBytes,
-                    qulity,
+                    quality,
                     MozJpegSharp.TJSubsamplingOption.Chrominance420,
                     MozJpegSharp.TJFlags.None
                 );
@@ -126,18 +126,18 @@ namespace OBMENO.server
             Process? process = null;
             try
             {
-                int qulity = 0;
+                int quality = 0;
                 if (libraryConfig.AutoMode)
                 {
-                    qulity = libraryConfig.JpgLibraryConfig.Guetzli.GetQuality(libraryConfig.AutoQuality);
+                    quality = libraryConfig.JpgLibraryConfig.Guetzli.GetQuality(libraryConfig.AutoQuality);
                 }
                 else
                 {
-                    qulity = libraryConfig.JpgLibraryConfig.Guetzli.GetQuality();
+                    quality = libraryConfig.JpgLibraryConfig.Guetzli.GetQuality();
                 }
 
                 // 构建命令行参数
-                string arguments = $"--quality {qulity} \"{img.OriginalPath}\" \"{outFile}\"";
+                string arguments = $"--quality {quality} \"{img.OriginalPath}\" \"{outFile}\"";
 
                 // 配置进程启动信息
                 ProcessStartInfo startInfo = new ProcessStartInfo
@@ -217,17 +217,17 @@ namespace OBMENO.server
             }
             else
             {
-                int qulity = 0;
+                int quality = 0;
                 if (libraryConfig.AutoMode)
                 {
-                    qulity = libraryConfig.PngLibraryConfig.Oxipng.GetQuality(libraryConfig.AutoQuality);
+                    quality = libraryConfig.PngLibraryConfig.Oxipng.GetQuality(libraryConfig.AutoQuality);
                 }
                 else
                 {
-                    qulity = libraryConfig.PngLibraryConfig.Oxipng.GetQuality();
+                    quality = libraryConfig.PngLibraryConfig.Oxipng.GetQuality();
                 }
 
-                args.Add($"-o {qulity}");
+                args.Add($"-o {quality}");
             }
 
             // ✅ 检查目录，确保存在
@@ -308,20 +308,20 @@ namespace OBMENO.server
 
                 // 将质量值映射到速度参数
                 // 速度参数：1-11 （1=最慢最高质量，11=最快最低质量）
-                int qulity = 0;
+                int quality = 0;
                 if (libraryConfig.AutoMode)
                 {
-                    qulity = libraryConfig.PngLibraryConfig.PngQuant.GetQuality(libraryConfig.AutoQuality);
+                    quality = libraryConfig.PngLibraryConfig.PngQuant.GetQuality(libraryConfig.AutoQuality);
                 }
                 else
                 {
-                    qulity = libraryConfig.PngLibraryConfig.PngQuant.GetQuality();
+                    quality = libraryConfig.PngLibraryConfig.PngQuant.GetQuality();
                 }
 
                 var startInfo = new ProcessStartInfo
                 {
                     FileName = libraryConfig.PngLibraryConfig.PngQuant.GetFullPngQuantPath(), // pngquant 可执行路径
-                    Arguments = $"-o \"{outFile}\" --speed {qulity} --force \"{img.OriginalPath}\"",
+                    Arguments = $"-o \"{outFile}\" --speed {quality} --force \"{img.OriginalPath}\"",
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
@@ -381,18 +381,18 @@ namespace OBMENO.server
                 }
 
                 // 质量映射：GifSicle 的优化级别
-                int qulity = 0;
+                int quality = 0;
                 if (libraryConfig.AutoMode)
                 {
-                    qulity = libraryConfig.GifLibraryConfig.Gifsicle.GetQuality(libraryConfig.AutoQuality);
+                    quality = libraryConfig.GifLibraryConfig.Gifsicle.GetQuality(libraryConfig.AutoQuality);
                 }
                 else
                 {
-                    qulity = libraryConfig.GifLibraryConfig.Gifsicle.GetQuality();
+                    quality = libraryConfig.GifLibraryConfig.Gifsicle.GetQuality();
                 }
 
                 // 拼接参数：优化等级与有损压缩级别
-                string arguments = $"--optimize=\"{qulity}\" --lossy=20 \"{img.OriginalPath}\" -o \"{outFile}\"";
+                string arguments = $"--optimize=\"{quality}\" --lossy=20 \"{img.OriginalPath}\" -o \"{outFile}\"";
 
                 ProcessStartInfo startInfo = new ProcessStartInfo
                 {
