@@ -131,7 +131,7 @@ namespace OBMENO.pages
 
         private readonly string _guetzliPath;
         private readonly Dictionary<string, UIElement> _imageControls;
-        private Button _typeSelectedButtons;
+        private Button _selectedTypeButton;
 
         public LibraryConfig LibraryConfig { get; } = new();
         private readonly List<Button> _typeButtons = new();
@@ -167,7 +167,7 @@ namespace OBMENO.pages
             // JPG starts as the selected type, matching the XAML where only the JPG panel is
             // visible by default.
             _typeButtons.AddRange([btnGIF, btnJPG, btnPNG]);
-            _typeSelectedButtons = btnJPG;
+            _selectedTypeButton = btnJPG;
             JPG.Visibility = Visibility.Visible;
             btnJPG.Style = (Style)FindResource("ImageTypeCheckBase");
             // The page opens in auto mode. All per-format panels are hidden, including JPG, which
@@ -186,7 +186,7 @@ namespace OBMENO.pages
 
                 // Advanced mode reshows only the panel for the last chosen type. The button's Tag
                 // must be one of the _imageControls keys: "PNG", "GIF" or "JPG".
-                var currentTag = _typeSelectedButtons.Tag as string;
+                var currentTag = _selectedTypeButton.Tag as string;
                 if (currentTag != null && _imageControls.TryGetValue(currentTag, out var control))
                 {
                     control.Visibility = Visibility.Visible;
@@ -221,7 +221,7 @@ namespace OBMENO.pages
                 button.Style = (Style)FindResource("ImageTypeBase");
             }
             clickedButton.Style = (Style)FindResource("ImageTypeCheckBase");
-            _typeSelectedButtons = clickedButton;
+            _selectedTypeButton = clickedButton;
             foreach (var control in _imageControls.Values)
             {
                 control.Visibility = Visibility.Collapsed;
