@@ -251,11 +251,11 @@ namespace OBMENO.pages
             var selectedLibrary = compressLibraryComboBox.SelectedItem?.ToString() ?? string.Empty;
             // MozJPEG and Guetzli both hide the size-limit and resize controls. Any other JPG
             // library shows them, and the quality row is always shown.
-            bool isMozJpegSelected = selectedLibrary == "MozJPEG" || selectedLibrary == "Guetzli";
+            bool isMozJpegOrGuetzliSelected = selectedLibrary == "MozJPEG" || selectedLibrary == "Guetzli";
 
             qualityControlGrid?.SetValue(VisibilityProperty, Visibility.Visible);
-            sizeLimitControlGrid?.SetValue(VisibilityProperty, isMozJpegSelected ? Visibility.Collapsed : Visibility.Visible);
-            resizeControlGrid?.SetValue(VisibilityProperty, isMozJpegSelected ? Visibility.Collapsed : Visibility.Visible);
+            sizeLimitControlGrid?.SetValue(VisibilityProperty, isMozJpegOrGuetzliSelected ? Visibility.Collapsed : Visibility.Visible);
+            resizeControlGrid?.SetValue(VisibilityProperty, isMozJpegOrGuetzliSelected ? Visibility.Collapsed : Visibility.Visible);
         }
         private void CompressLibraryComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
